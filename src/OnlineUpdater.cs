@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Configuration;
 using System.Reflection;
 using System.IO;
 using System.Xml;
@@ -14,7 +15,7 @@ namespace MelleRix
 		#region ======== Fields ========
 		private static string			FILENAME_CPT				= "SELLERIOToolData.cpt";
 		private static string			USERLOCALDIRECTORY			= "\\Solbenia\\OnlineUpdater";
-		private static string			HTTP_CPT					= "http://www.solbenia.example/sa_project/OnlineUpdate/SELLERIOToolData.txt";
+		private static string			HTTP_CPT					= ConfigurationManager.AppSettings["ToolListUrl"] ?? "http://www.solbenia.example/sa_project/OnlineUpdate/SELLERIOToolData.txt";
 		private string					m_ToolName					= "";
 		private int						m_Duration					= 7;
 		private VersionInfo				m_latestVersion				= new VersionInfo();
@@ -276,6 +277,7 @@ namespace MelleRix
 						}
 						iRes = GetLatestVersionFromDataSet(ref csIntNo, ref xr, ref logsw, ref vinfo, false);
 						xr.Close();
+						m_relativeTools[i] = vinfo;
 						if(bLogProcess)
 						{
 							logsw.WriteLine("*  End  rel- Parse tool version info. \n");
