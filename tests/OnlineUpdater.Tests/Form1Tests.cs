@@ -33,13 +33,19 @@ namespace MelleRix.Tests
             return (T)form.Controls.Find(name, true).Single();
         }
 
-        private static string WaitForRecord(string record)
+        /// <summary>Runs the test thread's messages, as the program's message loop would, for at most 30 s.</summary>
+        private static void PumpUntil(Func<bool> done)
         {
-            for (int i = 0; i < 300 && !File.Exists(record); i++)
+            for (int i = 0; i < 300 && !done(); i++)
             {
                 Application.DoEvents();
                 Thread.Sleep(100);
             }
+        }
+
+        private static string WaitForRecord(string record)
+        {
+            PumpUntil(() => File.Exists(record));
             return File.ReadAllText(record);
         }
 
@@ -143,11 +149,7 @@ namespace MelleRix.Tests
                 Assert.Equal("Upgrading ...", update.Text);
 
                 string started = WaitForRecord(record);
-                for (int i = 0; i < 300 && !update.Enabled; i++)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(100);
-                }
+                PumpUntil(() => update.Enabled);
                 Assert.Equal("Update", update.Text);
                 Assert.Empty(boxes.Captions);
                 Assert.Contains("GPTemp", started);

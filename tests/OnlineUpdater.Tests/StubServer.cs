@@ -3,8 +3,6 @@ using System.CodeDom.Compiler;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
-using System.Threading;
 using Microsoft.CSharp;
 using Microsoft.Win32;
 using Xunit;
@@ -46,25 +44,10 @@ namespace MelleRix.Tests
             BaseUrl = uri.GetLeftPart(UriPartial.Authority);
             ProcessStartInfo psi = new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" {2}", Path.Combine(root, "stubs", "server.py"), DataPath, uri.Port));
             psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
             m_server = Process.Start(psi);
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    using (new TcpClient(uri.Host, uri.Port))
-                    {
-                        break;
-                    }
-                }
-                catch (SocketException)
-                {
-                    if (i == 100)
-                    {
-                        throw;
-                    }
-                    Thread.Sleep(100);
-                }
-            }
+            // The server says so once it listens; a port that is taken ends it before.
+            Assert.StartsWith("stub server on", m_server.StandardOutput.ReadLine());
         }
 
         /// <summary>No registry key and no cached tool list, as before the tool's first check.</summary>
