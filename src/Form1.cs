@@ -19,6 +19,7 @@ namespace MelleRix
         private static string strTempFolderPath = "";
         private static string strTempFilePath = "";
         private static string strDownloadName = "";
+        private static string strButtonText = "";
         private static Thread runGetInstaller = null;
         private static ParameterizedThreadStart myPar = null;
         private delegate void openFolderBrowserDialogCallBack();
@@ -565,6 +566,10 @@ namespace MelleRix
                     {
                         comboBox_rel.Items.Add(viTools.csSWToolName);
                     }
+                    else
+                    {
+                        comboBox_rel.Items.Add("---");
+                    }
                 }
             }
 
@@ -598,6 +603,7 @@ namespace MelleRix
 
             if (runGetInstaller == null)
             {
+                strButtonText = button_sslvpn1.Text;
                 runGetInstaller = new Thread(myPar);
                 runGetInstaller.Start(button_sslvpn1);
                 updateSSLVPN1ButtonStatus(false, "Upgrading ...", button_sslvpn1);
@@ -630,6 +636,7 @@ namespace MelleRix
             }
             if (runGetInstaller == null)
             {
+                strButtonText = button_sslvpn2.Text;
                 runGetInstaller = new Thread(myPar);
                 runGetInstaller.Start(button_sslvpn2);
                 updateSSLVPN1ButtonStatus(false, "Upgrading ...", button_sslvpn2);
@@ -665,6 +672,7 @@ namespace MelleRix
 
             if (runGetInstaller == null)
             {
+                strButtonText = button_sslvpn3.Text;
                 runGetInstaller = new Thread(myPar);
                 runGetInstaller.Start(button_sslvpn3);
                 updateSSLVPN1ButtonStatus(false, "Upgrading ...", button_sslvpn3);
@@ -682,6 +690,7 @@ namespace MelleRix
 
             DownloadFileForm dfForm = new DownloadFileForm(button.Tag.ToString(), strTempFilePath + ".zip");
             dfForm.ShowDialog();
+            dfForm.Dispose();
 
             if (dfForm.GetDownloadIsCompleted() == true)
             {
@@ -693,6 +702,7 @@ namespace MelleRix
                             {
                                 UnCompressionForm uncForm = new UnCompressionForm(strTempFilePath + ".zip", "");
                                 uncForm.ShowDialog();
+                                uncForm.Dispose();
 
                                 if (uncForm.GetUncompressStatus() != (int)StatusCode.success)
                                 {
@@ -750,7 +760,7 @@ namespace MelleRix
                 MessageBox.Show("Download installer fail. Please contact with SolbeNia!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Stop);
             }
 
-            updateSSLVPN1ButtonStatus(true, "Update", button);
+            updateSSLVPN1ButtonStatus(true, strButtonText, button);
             runGetInstaller = null;
         }
 
@@ -778,11 +788,12 @@ namespace MelleRix
                             Directory.Delete(fbDlg.SelectedPath + "\\" + strDownloadName, true);
                         }
 
-                        Directory.Move(strTempFilePath, fbDlg.SelectedPath + "\\" + strDownloadName);
+                        Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(strTempFilePath, fbDlg.SelectedPath + "\\" + strDownloadName);
                     }
                 }
                 catch
                 {
+                    MessageBox.Show("Save file fail. Please check!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                 }
             }
         }

@@ -408,6 +408,9 @@ namespace MelleRix
 					{
 						if(null != sw)
 							sw.WriteLine("* * Decryption failed. \n");
+						if(!bUseLocal)
+							File.Delete(csFilePath);
+						File.Delete(decryptedFileName);
 						return -2;
 					}
 				}
@@ -730,7 +733,7 @@ namespace MelleRix
 					else
 					{
 						string totalString		= xr.ReadElementContentAsString("SWToolName", "");
-						if(-1 != totalString.IndexOf("Patch"))
+						if(0 < Array.IndexOf(totalString.Split(' '), "Patch"))
 						{
 							string[] arrString	= totalString.Split(' ');
 							int iIdx			= Array.IndexOf(arrString, "Patch");

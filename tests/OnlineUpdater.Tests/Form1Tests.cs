@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -157,14 +158,49 @@ namespace MelleRix.Tests
             }
         }
 
-        /// <summary>Answers the message boxes that the updater shows, keeping their captions.</summary>
+        [Fact]
+        public void UpdateWithoutInstallerMovesThePackageIntoThePickedFolder()
+        {
+            // /dev/shm is another file system than the temp folder, as another drive would be.
+            string folder = Path.Combine(Directory.Exists("/dev/shm") ? "/dev/shm" : Path.GetTempPath(), Path.GetRandomFileName());
+            string saved = Path.Combine(folder, "SampleToolPatch");
+            Directory.CreateDirectory(folder);
+            try
+            {
+                using (Form1 form = Open("SampleTool", "2.0.0"))
+                using (DialogWatcher boxes = new DialogWatcher(folder))
+                {
+                    form.Show();
+                    Find<TabControl>(form, "tabControl1").SelectedIndex = 1;
+                    Application.DoEvents();
+                    Button update = Find<Button>(form, "button_sslvpn2");
+                    update.PerformClick();
+                    PumpUntil(() => update.Enabled);
+                    Assert.Empty(boxes.Captions);
+                    Assert.Equal(new[] { "export.dll", "readme.txt" }, Directory.GetFiles(saved).Select(Path.GetFileName).OrderBy(name => name));
+
+                    // A file of the package's name in the folder keeps it from being saved: the user is told.
+                    Directory.Delete(saved, true);
+                    File.WriteAllText(saved, "");
+                    update.PerformClick();
+                    PumpUntil(() => update.Enabled);
+                    Assert.Equal(new[] { "Error" }, boxes.Captions);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>Answers the message boxes that the updater shows, keeping their captions, and the folder picker with the folder given.</summary>
         private class DialogWatcher : IDisposable
         {
             public readonly List<string> Captions = new List<string>();
             private readonly HashSet<Form> m_answered = new HashSet<Form>();
             private readonly System.Windows.Forms.Timer m_timer = new System.Windows.Forms.Timer();
 
-            public DialogWatcher()
+            public DialogWatcher(string folder = null)
             {
                 m_timer.Interval = 200;
                 m_timer.Tick += delegate
@@ -175,6 +211,13 @@ namespace MelleRix.Tests
                         {
                             Captions.Add(box.Text);
                             box.BeginInvoke(new MethodInvoker(box.Close));
+                        }
+                        Control tree = box.Controls.Cast<Control>().FirstOrDefault(control => control.GetType().Name == "FolderBrowserTreeView");
+                        if (tree != null && box.Visible && m_answered.Add(box))
+                        {
+                            FolderBrowserDialog picker = (FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tree);
+                            picker.SelectedPath = folder;
+                            box.DialogResult = DialogResult.OK;
                         }
                     }
                 };
