@@ -733,10 +733,10 @@ namespace MelleRix
 					else
 					{
 						string totalString		= xr.ReadElementContentAsString("SWToolName", "");
-						if(0 < Array.IndexOf(totalString.Split(' '), "Patch"))
+						string[] arrString		= totalString.Split(' ');
+						int iIdx				= Array.IndexOf(arrString, "Patch");
+						if(0 < iIdx)
 						{
-							string[] arrString	= totalString.Split(' ');
-							int iIdx			= Array.IndexOf(arrString, "Patch");
 							string tempVer		= arrString[iIdx - 1];
 							ulong lPatchVer		= ScanVersionNumber(tempVer, false, ref sw); 
 							xr.ReadToFollowing("LatestVersion");
