@@ -46,8 +46,16 @@ namespace MelleRix.Tests
 
         private static string WaitForRecord(string record)
         {
-            PumpUntil(() => File.Exists(record));
+            // The recorder creates the file before it writes the name.
+            PumpUntil(() => File.Exists(record) && new FileInfo(record).Length > 0);
             return File.ReadAllText(record);
+        }
+
+        /// <summary>Runs the messages until the download flow that a button started has ended.</summary>
+        private static void WaitForTheDownloadFlow()
+        {
+            FieldInfo flow = typeof(Form1).GetField("runGetInstaller", BindingFlags.NonPublic | BindingFlags.Static);
+            PumpUntil(() => flow.GetValue(null) == null);
         }
 
         [Fact]
@@ -150,7 +158,7 @@ namespace MelleRix.Tests
                 Assert.Equal("Upgrading ...", update.Text);
 
                 string started = WaitForRecord(record);
-                PumpUntil(() => update.Enabled);
+                WaitForTheDownloadFlow();
                 Assert.Equal("Update", update.Text);
                 Assert.Empty(boxes.Captions);
                 Assert.Contains("GPTemp", started);
@@ -175,7 +183,7 @@ namespace MelleRix.Tests
                     Application.DoEvents();
                     Button update = Find<Button>(form, "button_sslvpn2");
                     update.PerformClick();
-                    PumpUntil(() => update.Enabled);
+                    WaitForTheDownloadFlow();
                     Assert.Empty(boxes.Captions);
                     Assert.Equal(new[] { "export.dll", "readme.txt" }, Directory.GetFiles(saved).Select(Path.GetFileName).OrderBy(name => name));
 
@@ -183,7 +191,7 @@ namespace MelleRix.Tests
                     Directory.Delete(saved, true);
                     File.WriteAllText(saved, "");
                     update.PerformClick();
-                    PumpUntil(() => update.Enabled);
+                    WaitForTheDownloadFlow();
                     Assert.Equal(new[] { "Error" }, boxes.Captions);
                 }
             }
