@@ -94,8 +94,18 @@ namespace MelleRix
             }
         }
 
+        // The download's events come on the thread of the synchronization context that it started with,
+        // under Mono always the first UI thread: the dialog is updated and closed on its own thread.
         private void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
+            if (this.InvokeRequired)
+            {
+                if (this.IsHandleCreated)
+                {
+                    this.BeginInvoke(new DownloadProgressChangedEventHandler(webClient_DownloadProgressChanged), new object[] { sender, e });
+                }
+                return;
+            }
             progressBar1.Value = e.ProgressPercentage;
             label_msg.Text = string.Format("Downloading installer ... {0:D} KB", e.BytesReceived / 1024);
         }
@@ -104,6 +114,11 @@ namespace MelleRix
         {
             if (e.Cancelled)
             {
+                return;
+            }
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new AsyncCompletedEventHandler(webClient_DownloadFileCompleted), new object[] { sender, e });
                 return;
             }
             m_isCompleted = true;

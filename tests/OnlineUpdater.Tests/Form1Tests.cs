@@ -213,7 +213,13 @@ namespace MelleRix.Tests
                 m_timer.Interval = 200;
                 m_timer.Tick += delegate
                 {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().ToArray())
+                    Form[] forms;
+                    lock (Application.OpenForms)
+                    {
+                        // The download flow's thread opens and closes its dialogs meanwhile.
+                        forms = Application.OpenForms.Cast<Form>().ToArray();
+                    }
+                    foreach (Form box in forms)
                     {
                         if (box.GetType().Name == "MessageBoxForm" && box.Visible && m_answered.Add(box))
                         {
