@@ -96,6 +96,7 @@ namespace MelleRix
 
         // The download's events come on the thread of the synchronization context that it started with,
         // under Mono always the first UI thread: the dialog is updated and closed on its own thread.
+        // Progress that comes after the user closed the dialog finds no window and is dropped.
         private void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             if (this.InvokeRequired)
