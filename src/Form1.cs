@@ -23,7 +23,7 @@ namespace MelleRix
         private static Thread runGetInstaller = null;
         private static ParameterizedThreadStart myPar = null;
         private delegate void openFolderBrowserDialogCallBack();
-        private delegate void updateSSLVPN1ButtonStatusCallBack(bool enable, string text, Button button);
+        private delegate void updatePackageButtonStatusCallBack(bool enable, string text, Button button);
 
         private System.ComponentModel.IContainer components = null;
         private Label label1;
@@ -49,10 +49,10 @@ namespace MelleRix
         private Label label_NewVer2;
         private Label label8;
         private Label label9;
-        private Button button_sslvpn1;
-        private Button button_sslvpn2;
+        private Button button_package1;
+        private Button button_package2;
         private ComboBox comboBox_rel;
-        private Button button_sslvpn3;
+        private Button button_package3;
         private RichTextBox richTextBox_NewNote3;
         private Label label_NewVer3;
         private Label label10;
@@ -87,21 +87,21 @@ namespace MelleRix
             this.tabControl1 = new System.Windows.Forms.TabControl();
             this.tabPage1 = new System.Windows.Forms.TabPage();
             this.label_releaseDate1 = new System.Windows.Forms.Label();
-            this.button_sslvpn1 = new System.Windows.Forms.Button();
+            this.button_package1 = new System.Windows.Forms.Button();
             this.richTextBox_NewNote1 = new System.Windows.Forms.RichTextBox();
             this.label_NewVer1 = new System.Windows.Forms.Label();
             this.label6 = new System.Windows.Forms.Label();
             this.label5 = new System.Windows.Forms.Label();
             this.tabPage2 = new System.Windows.Forms.TabPage();
             this.label_releaseDate2 = new System.Windows.Forms.Label();
-            this.button_sslvpn2 = new System.Windows.Forms.Button();
+            this.button_package2 = new System.Windows.Forms.Button();
             this.richTextBox_NewNote2 = new System.Windows.Forms.RichTextBox();
             this.label_NewVer2 = new System.Windows.Forms.Label();
             this.label8 = new System.Windows.Forms.Label();
             this.label9 = new System.Windows.Forms.Label();
             this.tabPage3 = new System.Windows.Forms.TabPage();
             this.label_releaseDate3 = new System.Windows.Forms.Label();
-            this.button_sslvpn3 = new System.Windows.Forms.Button();
+            this.button_package3 = new System.Windows.Forms.Button();
             this.richTextBox_NewNote3 = new System.Windows.Forms.RichTextBox();
             this.label_NewVer3 = new System.Windows.Forms.Label();
             this.label10 = new System.Windows.Forms.Label();
@@ -231,7 +231,7 @@ namespace MelleRix
             // tabPage1
             // 
             this.tabPage1.Controls.Add(this.label_releaseDate1);
-            this.tabPage1.Controls.Add(this.button_sslvpn1);
+            this.tabPage1.Controls.Add(this.button_package1);
             this.tabPage1.Controls.Add(this.richTextBox_NewNote1);
             this.tabPage1.Controls.Add(this.label_NewVer1);
             this.tabPage1.Controls.Add(this.label6);
@@ -254,16 +254,16 @@ namespace MelleRix
             this.label_releaseDate1.TabIndex = 16;
             this.label_releaseDate1.Text = "- - -";
             // 
-            // button_sslvpn1
+            // button_package1
             // 
-            this.button_sslvpn1.AutoSize = true;
-            this.button_sslvpn1.Location = new System.Drawing.Point(272, 4);
-            this.button_sslvpn1.Name = "button_sslvpn1";
-            this.button_sslvpn1.Size = new System.Drawing.Size(149, 25);
-            this.button_sslvpn1.TabIndex = 4;
-            this.button_sslvpn1.Text = "Get Installation Package";
-            this.button_sslvpn1.UseVisualStyleBackColor = true;
-            this.button_sslvpn1.Click += new System.EventHandler(this.button_sslvpn1_Click);
+            this.button_package1.AutoSize = true;
+            this.button_package1.Location = new System.Drawing.Point(272, 4);
+            this.button_package1.Name = "button_package1";
+            this.button_package1.Size = new System.Drawing.Size(149, 25);
+            this.button_package1.TabIndex = 4;
+            this.button_package1.Text = "Get Installation Package";
+            this.button_package1.UseVisualStyleBackColor = true;
+            this.button_package1.Click += new System.EventHandler(this.button_package1_Click);
             // 
             // richTextBox_NewNote1
             // 
@@ -305,7 +305,7 @@ namespace MelleRix
             // tabPage2
             // 
             this.tabPage2.Controls.Add(this.label_releaseDate2);
-            this.tabPage2.Controls.Add(this.button_sslvpn2);
+            this.tabPage2.Controls.Add(this.button_package2);
             this.tabPage2.Controls.Add(this.richTextBox_NewNote2);
             this.tabPage2.Controls.Add(this.label_NewVer2);
             this.tabPage2.Controls.Add(this.label8);
@@ -328,16 +328,16 @@ namespace MelleRix
             this.label_releaseDate2.TabIndex = 15;
             this.label_releaseDate2.Text = "- - -";
             // 
-            // button_sslvpn2
+            // button_package2
             // 
-            this.button_sslvpn2.AutoSize = true;
-            this.button_sslvpn2.Location = new System.Drawing.Point(271, 4);
-            this.button_sslvpn2.Name = "button_sslvpn2";
-            this.button_sslvpn2.Size = new System.Drawing.Size(149, 25);
-            this.button_sslvpn2.TabIndex = 8;
-            this.button_sslvpn2.Text = "Get Installation Package";
-            this.button_sslvpn2.UseVisualStyleBackColor = true;
-            this.button_sslvpn2.Click += new System.EventHandler(this.button_sslvpn2_Click);
+            this.button_package2.AutoSize = true;
+            this.button_package2.Location = new System.Drawing.Point(271, 4);
+            this.button_package2.Name = "button_package2";
+            this.button_package2.Size = new System.Drawing.Size(149, 25);
+            this.button_package2.TabIndex = 8;
+            this.button_package2.Text = "Get Installation Package";
+            this.button_package2.UseVisualStyleBackColor = true;
+            this.button_package2.Click += new System.EventHandler(this.button_package2_Click);
             // 
             // richTextBox_NewNote2
             // 
@@ -380,7 +380,7 @@ namespace MelleRix
             // 
             this.tabPage3.AutoScroll = true;
             this.tabPage3.Controls.Add(this.label_releaseDate3);
-            this.tabPage3.Controls.Add(this.button_sslvpn3);
+            this.tabPage3.Controls.Add(this.button_package3);
             this.tabPage3.Controls.Add(this.richTextBox_NewNote3);
             this.tabPage3.Controls.Add(this.label_NewVer3);
             this.tabPage3.Controls.Add(this.label10);
@@ -403,16 +403,16 @@ namespace MelleRix
             this.label_releaseDate3.TabIndex = 14;
             this.label_releaseDate3.Text = "- - -";
             // 
-            // button_sslvpn3
+            // button_package3
             // 
-            this.button_sslvpn3.AutoSize = true;
-            this.button_sslvpn3.Location = new System.Drawing.Point(269, 34);
-            this.button_sslvpn3.Name = "button_sslvpn3";
-            this.button_sslvpn3.Size = new System.Drawing.Size(149, 25);
-            this.button_sslvpn3.TabIndex = 13;
-            this.button_sslvpn3.Text = "Get Installation Package";
-            this.button_sslvpn3.UseVisualStyleBackColor = true;
-            this.button_sslvpn3.Click += new System.EventHandler(this.button_sslvpn3_Click);
+            this.button_package3.AutoSize = true;
+            this.button_package3.Location = new System.Drawing.Point(269, 34);
+            this.button_package3.Name = "button_package3";
+            this.button_package3.Size = new System.Drawing.Size(149, 25);
+            this.button_package3.TabIndex = 13;
+            this.button_package3.Text = "Get Installation Package";
+            this.button_package3.UseVisualStyleBackColor = true;
+            this.button_package3.Click += new System.EventHandler(this.button_package3_Click);
             // 
             // richTextBox_NewNote3
             // 
@@ -580,12 +580,12 @@ namespace MelleRix
             myPar = new ParameterizedThreadStart(RunGetInstallerFlow);
         }
 
-        private void button_sslvpn1_Click(object sender, EventArgs e)
+        private void button_package1_Click(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(m_updaterInstance.LatestVersion.csDownloandName))
             {
                 MessageBox.Show("If not logged in yet, account/password required at first.\nAfter logging in, please click again to get download URL!", "Remind", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                Process.Start(button_sslvpn1.Tag.ToString());
+                Process.Start(button_package1.Tag.ToString());
                 return;
             }
 
@@ -603,10 +603,10 @@ namespace MelleRix
 
             if (runGetInstaller == null)
             {
-                strButtonText = button_sslvpn1.Text;
+                strButtonText = button_package1.Text;
                 runGetInstaller = new Thread(myPar);
-                runGetInstaller.Start(button_sslvpn1);
-                updateSSLVPN1ButtonStatus(false, "Upgrading ...", button_sslvpn1);
+                runGetInstaller.Start(button_package1);
+                updatePackageButtonStatus(false, "Upgrading ...", button_package1);
             }
             else
             {
@@ -614,12 +614,12 @@ namespace MelleRix
             }
         }
 
-        private void button_sslvpn2_Click(object sender, EventArgs e)
+        private void button_package2_Click(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(m_updaterInstance.LatestPatch.csDownloandName))
             {
                 MessageBox.Show("If not logged in yet, account/password required at first.\nAfter logging in, please click again to get download URL!", "Remind", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                Process.Start(button_sslvpn2.Tag.ToString());
+                Process.Start(button_package2.Tag.ToString());
                 return;
             }
 
@@ -636,10 +636,10 @@ namespace MelleRix
             }
             if (runGetInstaller == null)
             {
-                strButtonText = button_sslvpn2.Text;
+                strButtonText = button_package2.Text;
                 runGetInstaller = new Thread(myPar);
-                runGetInstaller.Start(button_sslvpn2);
-                updateSSLVPN1ButtonStatus(false, "Upgrading ...", button_sslvpn2);
+                runGetInstaller.Start(button_package2);
+                updatePackageButtonStatus(false, "Upgrading ...", button_package2);
             }
             else
             {
@@ -647,14 +647,14 @@ namespace MelleRix
             }
         }
 
-        private void button_sslvpn3_Click(object sender, EventArgs e)
+        private void button_package3_Click(object sender, EventArgs e)
         {
             ArrayList relTools = m_updaterInstance.RelativeTools;
             VersionInfo viTool = (VersionInfo)relTools[comboBox_rel.SelectedIndex];
             if (string.IsNullOrEmpty(viTool.csDownloandName))
             {
                 MessageBox.Show("If not logged in yet, account/password required at first.\nAfter logging in, please click again to get download URL!", "Remind", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                Process.Start(button_sslvpn3.Tag.ToString());
+                Process.Start(button_package3.Tag.ToString());
                 return;
             }
 
@@ -672,10 +672,10 @@ namespace MelleRix
 
             if (runGetInstaller == null)
             {
-                strButtonText = button_sslvpn3.Text;
+                strButtonText = button_package3.Text;
                 runGetInstaller = new Thread(myPar);
-                runGetInstaller.Start(button_sslvpn3);
-                updateSSLVPN1ButtonStatus(false, "Upgrading ...", button_sslvpn3);
+                runGetInstaller.Start(button_package3);
+                updatePackageButtonStatus(false, "Upgrading ...", button_package3);
             }
             else
             {
@@ -760,7 +760,7 @@ namespace MelleRix
                 MessageBox.Show("Download installer fail. Please contact with SolbeNia!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Stop);
             }
 
-            updateSSLVPN1ButtonStatus(true, strButtonText, button);
+            updatePackageButtonStatus(true, strButtonText, button);
             runGetInstaller = null;
         }
 
@@ -799,11 +799,11 @@ namespace MelleRix
         }
 
 
-        private void updateSSLVPN1ButtonStatus(bool enable, string text, Button button)
+        private void updatePackageButtonStatus(bool enable, string text, Button button)
         {
             if (this.InvokeRequired)
             {
-                updateSSLVPN1ButtonStatusCallBack d = new updateSSLVPN1ButtonStatusCallBack(updateSSLVPN1ButtonStatus);
+                updatePackageButtonStatusCallBack d = new updatePackageButtonStatusCallBack(updatePackageButtonStatus);
                 this.Invoke(d, new object[] { enable, text, button });
             }
             else
@@ -857,27 +857,27 @@ namespace MelleRix
 
             if (viTemp.lLatestVersion != 0)
             {
-                button_sslvpn1.Enabled = true;
+                button_package1.Enabled = true;
                 if (string.IsNullOrEmpty(viTemp.csDownloadURL))
                 {
-                    button_sslvpn1.Text = "Get Installation Package";
-                    button_sslvpn1.Tag = viTemp.csFileURL;
+                    button_package1.Text = "Get Installation Package";
+                    button_package1.Tag = viTemp.csFileURL;
                 }
                 else
                 {
-                    button_sslvpn1.Text = "Update";
-                    button_sslvpn1.Tag = viTemp.csDownloadURL;
+                    button_package1.Text = "Update";
+                    button_package1.Tag = viTemp.csDownloadURL;
                 }
             }
             else
             {
-                button_sslvpn1.Enabled = false;
-                button_sslvpn1.Tag = null;
+                button_package1.Enabled = false;
+                button_package1.Tag = null;
             }
             if (string.IsNullOrEmpty(viTemp.csFileURL))
             {
-                button_sslvpn1.Enabled = false;
-                button_sslvpn1.Tag = null;
+                button_package1.Enabled = false;
+                button_package1.Tag = null;
             }
         }
 
@@ -887,8 +887,8 @@ namespace MelleRix
             if (viTemp.lLatestVersion == 0)
             {
                 label_NewVer2.Text = "No patch existed.";
-                button_sslvpn2.Enabled = false;
-                button_sslvpn2.Tag = null;
+                button_package2.Enabled = false;
+                button_package2.Tag = null;
                 return;
             }
 
@@ -897,23 +897,23 @@ namespace MelleRix
             richTextBox_NewNote2.Text = viTemp.csDescription;
             if (string.IsNullOrEmpty(viTemp.csFileURL))
             {
-                button_sslvpn2.Enabled = false;
-                button_sslvpn2.Tag = null;
+                button_package2.Enabled = false;
+                button_package2.Tag = null;
                 return;
             }
             else
             {
-                button_sslvpn2.Enabled = true;
+                button_package2.Enabled = true;
                 if (string.IsNullOrEmpty(viTemp.csDownloadURL))
                 {
-                    button_sslvpn2.Text = "Get Installation Package";
-                    button_sslvpn2.Tag = viTemp.csFileURL;
+                    button_package2.Text = "Get Installation Package";
+                    button_package2.Tag = viTemp.csFileURL;
                     return;
                 }
                 else
                 {
-                    button_sslvpn2.Text = "Update";
-                    button_sslvpn2.Tag = viTemp.csDownloadURL;
+                    button_package2.Text = "Update";
+                    button_package2.Tag = viTemp.csDownloadURL;
                     return;
                 }
             }
@@ -921,15 +921,15 @@ namespace MelleRix
 
         private void UpdateTab3()
         {
-            button_sslvpn3.Tag = null;
-            button_sslvpn3.Enabled = false;
+            button_package3.Tag = null;
+            button_package3.Enabled = false;
 
             ArrayList relTools = m_updaterInstance.RelativeTools;
             if (relTools.Count == 0)
             {
                 label_NewVer3.Text = "No relative tools existed.";
-                button_sslvpn3.Enabled = false;
-                button_sslvpn3.Tag = null;
+                button_package3.Enabled = false;
+                button_package3.Tag = null;
                 comboBox_rel.Enabled = false;
                 return;
             }
@@ -954,8 +954,8 @@ namespace MelleRix
                 label_NewVer3.Text = "No tool info.";
                 label_releaseDate3.Text = "";
                 richTextBox_NewNote3.Text = "";
-                button_sslvpn3.Enabled = false;
-                button_sslvpn3.Tag = null;
+                button_package3.Enabled = false;
+                button_package3.Tag = null;
                 return;
             }
 
@@ -964,24 +964,24 @@ namespace MelleRix
             richTextBox_NewNote3.Text = viTemp.csDescription;
             if (string.IsNullOrEmpty(viTemp.csFileURL))
             {
-                button_sslvpn3.Enabled = false;
-                button_sslvpn3.Tag = null;
+                button_package3.Enabled = false;
+                button_package3.Tag = null;
                 return;
             }
             else
             {
-                button_sslvpn3.Enabled = true;
-                button_sslvpn3.Tag = viTemp.csFileURL;
+                button_package3.Enabled = true;
+                button_package3.Tag = viTemp.csFileURL;
                 if (string.IsNullOrEmpty(viTemp.csDownloadURL))
                 {
-                    button_sslvpn3.Text = "Get Installation Package";
-                    button_sslvpn3.Tag = viTemp.csFileURL;
+                    button_package3.Text = "Get Installation Package";
+                    button_package3.Tag = viTemp.csFileURL;
                     return;
                 }
                 else
                 {
-                    button_sslvpn3.Text = "Update";
-                    button_sslvpn3.Tag = viTemp.csDownloadURL;
+                    button_package3.Text = "Update";
+                    button_package3.Tag = viTemp.csDownloadURL;
                     return;
                 }
             }

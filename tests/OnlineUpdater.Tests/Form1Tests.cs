@@ -67,10 +67,10 @@ namespace MelleRix.Tests
                 Assert.Equal("2.0.0", Find<Label>(form, "label_CurVer").Text);
                 Assert.StartsWith("New version detected!", Find<Label>(form, "label_msg").Text);
                 Assert.Equal("2.1.0", Find<Label>(form, "label_NewVer1").Text);
-                Assert.Equal("Update", Find<Button>(form, "button_sslvpn1").Text);
+                Assert.Equal("Update", Find<Button>(form, "button_package1").Text);
                 Assert.Equal("2.1.0 Patch 002", Find<Label>(form, "label_NewVer2").Text);
                 Assert.Equal("1.5.0 Patch 001", Find<Label>(form, "label_NewVer3").Text);
-                Assert.Equal("Get Installation Package", Find<Button>(form, "button_sslvpn3").Text);
+                Assert.Equal("Get Installation Package", Find<Button>(form, "button_package3").Text);
 
                 Find<ComboBox>(form, "comboBox_rel").SelectedIndex = 1;
                 Assert.Equal("3.0.0", Find<Label>(form, "label_NewVer3").Text);
@@ -129,7 +129,7 @@ namespace MelleRix.Tests
                     form.Show();
                     Find<TabControl>(form, "tabControl1").SelectedIndex = 2;
                     Application.DoEvents();
-                    Find<Button>(form, "button_sslvpn3").PerformClick();
+                    Find<Button>(form, "button_package3").PerformClick();
 
                     Assert.Equal(new[] { "Remind" }, boxes.Captions);
                     Assert.Equal(folder + "/" + url, WaitForRecord(Path.Combine(folder, "record.txt")));
@@ -153,7 +153,7 @@ namespace MelleRix.Tests
             using (DialogWatcher boxes = new DialogWatcher())
             {
                 form.Show();
-                Button update = Find<Button>(form, "button_sslvpn1");
+                Button update = Find<Button>(form, "button_package1");
                 update.PerformClick();
                 Assert.Equal("Upgrading ...", update.Text);
 
@@ -181,7 +181,7 @@ namespace MelleRix.Tests
                     form.Show();
                     Find<TabControl>(form, "tabControl1").SelectedIndex = 1;
                     Application.DoEvents();
-                    Button update = Find<Button>(form, "button_sslvpn2");
+                    Button update = Find<Button>(form, "button_package2");
                     update.PerformClick();
                     WaitForTheDownloadFlow();
                     Assert.Empty(boxes.Captions);
