@@ -582,7 +582,7 @@ namespace MelleRix
 
         private void button_package1_Click(object sender, EventArgs e)
         {
-            if (string.IsNullOrEmpty(m_updaterInstance.LatestVersion.csDownloandName))
+            if (string.IsNullOrEmpty(m_updaterInstance.LatestVersion.csDownloadName))
             {
                 MessageBox.Show("If not logged in yet, account/password required at first.\nAfter logging in, please click again to get download URL!", "Remind", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 Process.Start(button_package1.Tag.ToString());
@@ -595,7 +595,7 @@ namespace MelleRix
                 {
                     Directory.CreateDirectory(strTempFolderPath);
                 }
-                strDownloadName = m_updaterInstance.LatestVersion.csDownloandName;
+                strDownloadName = m_updaterInstance.LatestVersion.csDownloadName;
             }
             catch
             {
@@ -616,7 +616,7 @@ namespace MelleRix
 
         private void button_package2_Click(object sender, EventArgs e)
         {
-            if (string.IsNullOrEmpty(m_updaterInstance.LatestPatch.csDownloandName))
+            if (string.IsNullOrEmpty(m_updaterInstance.LatestPatch.csDownloadName))
             {
                 MessageBox.Show("If not logged in yet, account/password required at first.\nAfter logging in, please click again to get download URL!", "Remind", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 Process.Start(button_package2.Tag.ToString());
@@ -629,7 +629,7 @@ namespace MelleRix
                 {
                     Directory.CreateDirectory(strTempFolderPath);
                 }
-                strDownloadName = m_updaterInstance.LatestPatch.csDownloandName;
+                strDownloadName = m_updaterInstance.LatestPatch.csDownloadName;
             }
             catch
             {
@@ -651,7 +651,7 @@ namespace MelleRix
         {
             ArrayList relTools = m_updaterInstance.RelativeTools;
             VersionInfo viTool = (VersionInfo)relTools[comboBox_rel.SelectedIndex];
-            if (string.IsNullOrEmpty(viTool.csDownloandName))
+            if (string.IsNullOrEmpty(viTool.csDownloadName))
             {
                 MessageBox.Show("If not logged in yet, account/password required at first.\nAfter logging in, please click again to get download URL!", "Remind", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 Process.Start(button_package3.Tag.ToString());
@@ -664,7 +664,7 @@ namespace MelleRix
                 {
                     Directory.CreateDirectory(strTempFolderPath);
                 }
-                strDownloadName = viTool.csDownloandName;
+                strDownloadName = viTool.csDownloadName;
             }
             catch
             {

@@ -723,7 +723,7 @@ namespace MelleRix
 						}
 						if(xr.ReadToNextSibling("DownloadName", ""))
 						{
-							vinfo.csDownloandName = xr.ReadElementContentAsString("DownloadName", "");
+							vinfo.csDownloadName = xr.ReadElementContentAsString("DownloadName", "");
 							if(xr.ReadToNextSibling("DownloadURL", ""))
 							{
 								vinfo.csDownloadURL = xr.ReadElementContentAsString("DownloadURL", "");
@@ -773,7 +773,7 @@ namespace MelleRix
 								lPatch = lPatchVer;
 								if(xr.ReadToNextSibling("DownloadName", ""))
 								{
-									patchinfo.csDownloandName = xr.ReadElementContentAsString("DownloadName", "");
+									patchinfo.csDownloadName = xr.ReadElementContentAsString("DownloadName", "");
 									if(xr.ReadToNextSibling("DownloadURL", ""))
 									{
 										patchinfo.csDownloadURL = xr.ReadElementContentAsString("DownloadURL", "");

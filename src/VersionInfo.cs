@@ -7,7 +7,7 @@ namespace MelleRix
 		public string		csReleaseDate								{ set; get; }
 		public string		csDescription								{ set; get; }
 		public string		csFileURL									{ set; get; }
-		public string		csDownloandName								{ set; get; }
+		public string		csDownloadName								{ set; get; }
 		public string		csDownloadURL								{ set; get; }
 
 		public VersionInfo()
@@ -21,7 +21,7 @@ namespace MelleRix
 			csReleaseDate = "";
 			csDescription = "";
 			csFileURL = "";
-			csDownloandName = "";
+			csDownloadName = "";
 			csDownloadURL = "";
 		}
 		
