@@ -21,7 +21,7 @@ namespace MelleRix
         private static string strDownloadName = "";
         private static string strButtonText = "";
         private static Thread runGetInstaller = null;
-        private static ParameterizedThreadStart myPar = null;
+        private static ParameterizedThreadStart runGetInstallerStart = null;
         private delegate void openFolderBrowserDialogCallBack();
         private delegate void updatePackageButtonStatusCallBack(bool enable, string text, Button button);
 
@@ -577,7 +577,7 @@ namespace MelleRix
             UpdateTab2();
             UpdateTab3();
 
-            myPar = new ParameterizedThreadStart(RunGetInstallerFlow);
+            runGetInstallerStart = new ParameterizedThreadStart(RunGetInstallerFlow);
         }
 
         private void button_package1_Click(object sender, EventArgs e)
@@ -604,7 +604,7 @@ namespace MelleRix
             if (runGetInstaller == null)
             {
                 strButtonText = button_package1.Text;
-                runGetInstaller = new Thread(myPar);
+                runGetInstaller = new Thread(runGetInstallerStart);
                 runGetInstaller.Start(button_package1);
                 updatePackageButtonStatus(false, "Upgrading ...", button_package1);
             }
@@ -637,7 +637,7 @@ namespace MelleRix
             if (runGetInstaller == null)
             {
                 strButtonText = button_package2.Text;
-                runGetInstaller = new Thread(myPar);
+                runGetInstaller = new Thread(runGetInstallerStart);
                 runGetInstaller.Start(button_package2);
                 updatePackageButtonStatus(false, "Upgrading ...", button_package2);
             }
@@ -673,7 +673,7 @@ namespace MelleRix
             if (runGetInstaller == null)
             {
                 strButtonText = button_package3.Text;
-                runGetInstaller = new Thread(myPar);
+                runGetInstaller = new Thread(runGetInstallerStart);
                 runGetInstaller.Start(button_package3);
                 updatePackageButtonStatus(false, "Upgrading ...", button_package3);
             }
@@ -711,7 +711,7 @@ namespace MelleRix
                                 }
 
                                 string[] files = Directory.GetFiles(strTempFilePath);
-                                bool isFlaged = false;
+                                bool isInstallerFound = false;
 
                                 for (int i = 0; i < files.Length; i++)
                                 {
@@ -719,11 +719,11 @@ namespace MelleRix
                                     {
                                         if (Path.GetExtension(files[i]) == strInstallerExtName[j])
                                         {
-                                            isFlaged = true;
+                                            isInstallerFound = true;
                                         }
                                     }
 
-                                    if (isFlaged)
+                                    if (isInstallerFound)
                                     {
                                         ProcessStartInfo processInfo = new ProcessStartInfo(files[i]);
                                         processInfo.WindowStyle = ProcessWindowStyle.Normal;
@@ -732,7 +732,7 @@ namespace MelleRix
                                     }
                                 }
 
-                                if (!isFlaged)
+                                if (!isInstallerFound)
                                 {
                                     OpenFolderBrowserDialog();
                                 }
@@ -779,9 +779,9 @@ namespace MelleRix
 
                     FolderBrowserDialog fbDlg = new FolderBrowserDialog();
                     fbDlg.Description = "Select the save folder";
-                    DialogResult dldsltresult = fbDlg.ShowDialog();
+                    DialogResult folderResult = fbDlg.ShowDialog();
 
-                    if (dldsltresult == DialogResult.OK)
+                    if (folderResult == DialogResult.OK)
                     {
                         if (Directory.Exists(fbDlg.SelectedPath + "\\" + strDownloadName))
                         {
